@@ -25,7 +25,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        // Kept open for the life of the process, as the runtime's browser process would be.
         private TcpListener _debugListener;
 
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder,

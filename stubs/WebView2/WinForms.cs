@@ -10,6 +10,8 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private double _zoomFactor = 1.0;
+        // Held so the environment, and the debugging port it opened, live as long as the view.
+        private CoreWebView2Environment _environment;
 
         public WebView2()
         {
@@ -26,6 +28,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
+            _environment = environment;
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
             return Task.FromResult(0);
         }
