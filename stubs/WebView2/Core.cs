@@ -116,7 +116,14 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     // Name not resolved, connection refused or an HTTP error status: a failed load.
                 }
-                _view.BeginInvoke((Action)(() => Loaded(uri, disposition, body)));
+                try
+                {
+                    _view.BeginInvoke((Action)(() => Loaded(uri, disposition, body)));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The view was closed while the page loaded: nobody is left to show it to.
+                }
             });
         }
 
