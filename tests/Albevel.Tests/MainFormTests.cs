@@ -152,6 +152,8 @@ namespace Albevel.Tests
             Do(() => Core.PagePostMessage(json));
         }
 
+        // A key pressed in the window reaches the form's KeyDown first (KeyPreview); raising it there
+        // needs no focus, which a display without a window manager does not give.
         private void Key(Keys key)
         {
             MethodInfo onKeyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
