@@ -280,10 +280,11 @@ namespace Albevel
                 {
                     Uri u = new Uri(args.Uri);
                     bool internalHost = IsSite(u);
-                    if (!internalHost)
+                    if (!internalHost && u.Scheme != "data")
                     {
-                        // Every navigation off the site host is cancelled here, so the embedded
-                        // view only ever shows the site or the offline page.
+                        // Every navigation off the site host, but the offline page that ShowOffline
+                        // hands in as a data URI, is cancelled here, so the embedded view only ever
+                        // shows the site or the offline page.
                         args.Cancel = true;
                         if (IsWebLink(u)) Process.Start(args.Uri);
                     }
@@ -325,7 +326,9 @@ namespace Albevel
                 }
                 if (!args.IsSuccess)
                 {
-                    ShowOffline();
+                    // A navigation cancelled above, or overtaken by a newer one, leaves the page
+                    // that is shown as it is.
+                    if (args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) ShowOffline();
                     return;
                 }
                 try
@@ -453,7 +456,9 @@ namespace Albevel
         private void ToggleFullScreen()
         {
             // Border is changed before maximizing so the maximized window covers the taskbar;
-            // leaving full screen keeps the window maximized with borders.
+            // leaving full screen keeps the window maximized with borders. The window is restored
+            // first, as maximizing a window that is already maximized leaves its bounds as they are.
+            WindowState = FormWindowState.Normal;
             if (FormBorderStyle != FormBorderStyle.None)
             {
                 FormBorderStyle = FormBorderStyle.None;

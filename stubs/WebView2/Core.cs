@@ -92,7 +92,11 @@ namespace Microsoft.Web.WebView2.Core
         {
             CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel)
+            {
+                Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+                return;
+            }
             string userAgent = Settings.UserAgent;
             // Loaded off the UI thread; the answer is handed back to the view's own thread, where
             // every event is raised.
@@ -129,7 +133,17 @@ namespace Microsoft.Web.WebView2.Core
 
         public void NavigateToString(string htmlContent)
         {
+            // The runtime hands the document in as a data URI, which NavigationStarting sees.
+            CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(
+                "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlContent)));
+            NavigationStarting?.Invoke(this, starting);
+            if (starting.Cancel)
+            {
+                Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+                return;
+            }
             Show(htmlContent, "about:blank");
+            Complete(true, CoreWebView2WebErrorStatus.Unknown);
         }
 
         public void Reload()
@@ -159,13 +173,13 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (body == null)
             {
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
+                Complete(false, CoreWebView2WebErrorStatus.Unknown);
                 return;
             }
             if (!disposition.StartsWith("attachment", StringComparison.OrdinalIgnoreCase))
             {
                 Show(Encoding.UTF8.GetString(body), uri);
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
+                Complete(true, CoreWebView2WebErrorStatus.Unknown);
                 return;
             }
             // A download leaves the shown page as it is.
@@ -177,6 +191,20 @@ namespace Microsoft.Web.WebView2.Core
             if (args.Cancel) return;
             Directory.CreateDirectory(Path.GetDirectoryName(args.ResultFilePath));
             File.WriteAllBytes(args.ResultFilePath, body);
+        }
+
+        // Raised after the call returns, on the view's own thread, as the runtime does.
+        private void Complete(bool isSuccess, CoreWebView2WebErrorStatus status)
+        {
+            try
+            {
+                _view.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this,
+                    new CoreWebView2NavigationCompletedEventArgs(isSuccess, status))));
+            }
+            catch (InvalidOperationException)
+            {
+                // The view has closed.
+            }
         }
 
         private void Show(string html, string source)
@@ -209,12 +237,20 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess)
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus)
         {
             IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
         }
 
         public bool IsSuccess { get; private set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; private set; }
+    }
+
+    public enum CoreWebView2WebErrorStatus
+    {
+        Unknown,
+        OperationCanceled
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
