@@ -90,13 +90,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(uri);
-            NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel)
-            {
-                Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
-                return;
-            }
+            if (!Started(uri)) return;
             string userAgent = Settings.UserAgent;
             // Loaded off the UI thread; the answer is handed back to the view's own thread, where
             // every event is raised.
@@ -134,14 +128,8 @@ namespace Microsoft.Web.WebView2.Core
         public void NavigateToString(string htmlContent)
         {
             // The runtime hands the document in as a data URI, which NavigationStarting sees.
-            CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(
-                "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlContent)));
-            NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel)
-            {
-                Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+            if (!Started("data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlContent))))
                 return;
-            }
             Show(htmlContent, "about:blank");
             Complete(true, CoreWebView2WebErrorStatus.Unknown);
         }
@@ -191,6 +179,16 @@ namespace Microsoft.Web.WebView2.Core
             if (args.Cancel) return;
             Directory.CreateDirectory(Path.GetDirectoryName(args.ResultFilePath));
             File.WriteAllBytes(args.ResultFilePath, body);
+        }
+
+        // Raises NavigationStarting; a navigation cancelled there fails with OperationCanceled, as in
+        // the runtime.
+        private bool Started(string uri)
+        {
+            CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(uri);
+            NavigationStarting?.Invoke(this, starting);
+            if (starting.Cancel) Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+            return !starting.Cancel;
         }
 
         // Raised after the call returns, on the view's own thread, as the runtime does.
