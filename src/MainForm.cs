@@ -267,8 +267,7 @@ namespace Albevel
                     // Links asking for a new window stay in this view when on the site host; other
                     // http or https links go to the default browser, and any other scheme is
                     // dropped.
-                    bool internalHost = IsSite(u);
-                    if (internalHost) core.Navigate(args.Uri);
+                    if (IsSite(u)) core.Navigate(args.Uri);
                     else if (IsWebLink(u)) Process.Start(args.Uri);
                 }
                 catch { }
@@ -279,8 +278,7 @@ namespace Albevel
                 try
                 {
                     Uri u = new Uri(args.Uri);
-                    bool internalHost = IsSite(u);
-                    if (!internalHost && u.Scheme != "data")
+                    if (!IsSite(u) && u.Scheme != "data")
                     {
                         // Every navigation off the site host, but the offline page that ShowOffline
                         // hands in as a data URI, is cancelled here, so the embedded view only ever
