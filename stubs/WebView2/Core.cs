@@ -114,14 +114,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     // Name not resolved, connection refused or an HTTP error status: a failed load.
                 }
-                try
-                {
-                    _view.BeginInvoke((Action)(() => Loaded(uri, disposition, body)));
-                }
-                catch (InvalidOperationException)
-                {
-                    // The view was closed while the page loaded: nobody is left to show it to.
-                }
+                OnViewThread(() => Loaded(uri, disposition, body));
             });
         }
 
@@ -194,14 +187,19 @@ namespace Microsoft.Web.WebView2.Core
         // Raised after the call returns, on the view's own thread, as the runtime does.
         private void Complete(bool isSuccess, CoreWebView2WebErrorStatus status)
         {
+            OnViewThread(() => NavigationCompleted?.Invoke(this,
+                new CoreWebView2NavigationCompletedEventArgs(isSuccess, status)));
+        }
+
+        private void OnViewThread(Action action)
+        {
             try
             {
-                _view.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this,
-                    new CoreWebView2NavigationCompletedEventArgs(isSuccess, status))));
+                _view.BeginInvoke(action);
             }
             catch (InvalidOperationException)
             {
-                // The view has closed.
+                // The view has closed: nobody is left to show the result to.
             }
         }
 
