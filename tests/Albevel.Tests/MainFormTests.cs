@@ -112,7 +112,7 @@ namespace Albevel.Tests
         private void Start()
         {
             _ui = RunMain();
-            Until(() => (_form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => !f.IsDisposed)) != null
+            Until(() => (_form = OpenForms().OfType<MainForm>().FirstOrDefault(f => !f.IsDisposed)) != null
                 && _form.IsHandleCreated);
         }
 
@@ -164,7 +164,7 @@ namespace Albevel.Tests
         private static string AnswerMessageBox()
         {
             Form box = null;
-            Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm")) != null);
+            Until(() => (box = OpenForms().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm")) != null);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.Invoke((Action)(() => box.DialogResult = DialogResult.OK));
             return text;
@@ -175,13 +175,29 @@ namespace Albevel.Tests
         private void AnswerSaveDialog(string path)
         {
             Form dialog = null;
-            Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Save As")) != null);
+            Until(() => (dialog = OpenForms().FirstOrDefault(f => f.Visible && f.Text == "Save As")) != null);
             Do(() =>
             {
                 ComboBox name = dialog.Controls.OfType<ComboBox>().Single(c => c.Text == "report.txt");
                 if (path != null) name.Text = path;
                 dialog.Controls.OfType<Button>().Single(b => b.Text == (path == null ? "Cancel" : "Save")).PerformClick();
             });
+        }
+
+        // The UI thread changes Application.OpenForms while the test's thread reads it; a read that
+        // meets a change is tried again.
+        private static List<Form> OpenForms()
+        {
+            while (true)
+            {
+                try
+                {
+                    return Application.OpenForms.Cast<Form>().ToList();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
         }
 
         private static void Until(Func<bool> condition)
