@@ -259,7 +259,7 @@ namespace Albevel.Tests
                 Assert.True(_ui.Join(10000));
                 held.ReleaseMutex();
             }
-            Assert.DoesNotContain(Application.OpenForms.OfType<MainForm>(), f => !f.IsDisposed);
+            Assert.DoesNotContain(OpenForms().OfType<MainForm>(), f => !f.IsDisposed);
         }
 
         [Fact]
